@@ -4,6 +4,25 @@ using System.Runtime.InteropServices;
 
 internal partial class Module1
 {
+	// Product id of the camera in use; its caller sets it.
+	internal static int nPid;
+	// Device whose PIC registers the series checks and Count890Rate read.
+	internal static int nTmpIdx;
+	// Last readings of PIC registers 128 and 132.
+	internal static uint ul80, ul84;
+	// Video device in use; SetVideoProcAmp acts on it.
+	internal static int afv;
+	internal static int m_EnableMT;
+	// Last magnification reading; while bWait is true, timer ticks recount it.
+	internal static double f890Rate;
+	internal static bool bWait;
+
+	internal static void Count890Rate()
+	{
+		// The magnification of device nTmpIdx is a whole number in PIC register 133.
+		f890Rate = ReadFromPIC(nTmpIdx, 133u);
+	}
+
 	[SpecialName]
 	internal static unsafe std._Container_base_aux* AssignContainerBase(std._Container_base_aux* c, std._Container_base_aux* m)
 	{
@@ -256,7 +275,7 @@ internal partial class Module1
 		}
 		if (*(int*)((nint)c + 4) != 0)
 		{
-			cbx(*(int*)((nint)c + 4));
+			cbx((void*)*(int*)((nint)c + 4));
 		}
 	}
 
