@@ -322,9 +322,8 @@ internal partial class Module1
 	internal static int EncodeRegister(int addr, int lenIdx, int lenData)
 	{
 		// Layout is bits 10..11 for lenIdx, 8..9 for lenData and the low byte for addr. Example:
-		// addr 0x34, lenIdx 2, lenData 1 gives 0x934. The (sbyte) cast sign-extends, so an addr of
-		// 0x80 or above also sets every bit from 8 upward.
-		int result = ((lenIdx & 3) << 10) | ((lenData & 3) << 8) | (sbyte)addr;
+		// addr 0x34, lenIdx 2, lenData 1 gives 0x934.
+		int result = ((lenIdx & 3) << 10) | ((lenData & 3) << 8) | (byte)addr;
 		return result;
 	}
 
@@ -350,9 +349,8 @@ internal partial class Module1
 
 	internal static int EncodePortMask(int port, int mask)
 	{
-		// Bit 10 flags that a mask is present. The (sbyte) cast sign-extends masks from 0x80
-		// upward in the same way as addr in EncodeRegister.
-		int result = (port << 8) | 0x400 | (sbyte)mask;
+		// Bit 10 flags that a mask is present.
+		int result = (port << 8) | 0x400 | (byte)mask;
 		return result;
 	}
 
@@ -443,10 +441,10 @@ internal partial class Module1
 				num3 = 0xFFFFFFFFu;
 			}
 			char* ptr = (char*)cbu(num3);
-			// Both terminators are written before conversion, so the result is terminated even
-			// when fewer characters are produced.
-			ptr[num] = '\0';
-			ptr[num + 1] = '\0';
+			// Both terminators follow the converted characters, which a multi-byte code page makes
+			// fewer than num.
+			ptr[wideLength] = '\0';
+			ptr[wideLength + 1] = '\0';
 			MultiByteToWideChar(0u, 0u, buffer, (int)num, ptr, (int)num);
 			char* result = ptr;
 			return result;
@@ -879,9 +877,9 @@ internal partial class Module1
 				case 2502:
 					{
 						int result;
-						// Only bit 2 of register 128 is tested. For example, 0x06 passes here but
-						// fails the _3 check, which needs bits 1..2 to equal 0b01.
-						if ((ul80 & 4u) == 4)
+						// Bits 1..2 must read 11, as in the other _2 checks. For example, 0x06 passes
+						// here but fails the _3 check, which needs bits 1..2 to equal 0b01.
+						if ((ul80 & 6u) == 6)
 						{
 							result = 1;
 						}

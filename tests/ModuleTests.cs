@@ -121,6 +121,16 @@ public unsafe class ModuleTests
 	}
 
 	[Fact]
+	public void RegisterWordsKeepTheirFields()
+	{
+		Assert.Equal(0x934, Module1.EncodeRegister(0x34, 2, 1));
+		Assert.Equal(0x1980, Module1.EncodeRegisterRead(0x80, 2, 1));
+		Assert.Equal(0x5FF, Module1.EncodePortMask(1, 0xFF));
+		Assert.Equal(0x120034, Module1.EncodeIndexData(0x12, 0x34));
+		Assert.Equal(0x300, Module1.EncodePort(3));
+	}
+
+	[Fact]
 	public void AdjointTimesMatrixIsDeterminantTimesIdentity()
 	{
 		float[] matrix = { 2, 0, 1, 3, 1, 1, 0, 2, 0, 3, 1, 1, 4, 0, 2, 1 };
@@ -175,6 +185,12 @@ public unsafe class ModuleTests
 	public void SeriesVariantsReadThePicFlagsOfTheSelectedDevice()
 	{
 		Module1.GetAMR(3);
+		Module1.Registers[(3, "PIC", 128u)] = 0x04;
+		Module1.Registers[(3, "PIC", 132u)] = 0x11;
+		Assert.Equal(0, Module1.isAF4xxx_2Series(2497));
+		Assert.Equal(0, Module1.isAF4xxx_3Series(2497));
+		Assert.Equal(0x11u, Module1.ul84);
+
 		Module1.Registers[(3, "PIC", 128u)] = 0x06;
 		Assert.Equal(1, Module1.isAF4xxx_2Series(2497));
 		Assert.Equal(0, Module1.isAF4xxx_2Series(2503));
