@@ -104,7 +104,6 @@ internal partial class Module1
 	}
 
 	// A length of -1 takes the text up to and with its terminator; an output length of 0 asks for the size.
-	// The default character is '?' and usedDefaultChar is not set.
 	internal static unsafe int MultiByteToWideChar(uint codePage, uint flags, sbyte* text, int length, char* wide, int wideLength)
 	{
 		if (length == -1)
@@ -113,28 +112,33 @@ internal partial class Module1
 		}
 		Encoding encoding = CodePage(codePage);
 		int count = encoding.GetCharCount((byte*)text, length);
-		if (wideLength == 0 || count > wideLength)
+		if (wideLength == 0)
 		{
-			return wideLength == 0 ? count : 0;
+			return count;
+		}
+		if (count > wideLength)
+		{
+			return 0;
 		}
 		return encoding.GetChars((byte*)text, length, wide, wideLength);
 	}
 
+	// Unmappable characters take .NET's best fit, else '?'; defaultChar and usedDefaultChar are not used.
 	internal static unsafe int WideCharToMultiByte(uint codePage, uint flags, char* wide, int wideLength, sbyte* text, int length, UIntPtr defaultChar, int* usedDefaultChar)
 	{
 		if (wideLength == -1)
 		{
-			wideLength = 1;
-			while (wide[wideLength - 1] != '\0')
-			{
-				wideLength++;
-			}
+			wideLength = new string(wide).Length + 1;
 		}
 		Encoding encoding = CodePage(codePage);
 		int count = encoding.GetByteCount(wide, wideLength);
-		if (length == 0 || count > length)
+		if (length == 0)
 		{
-			return length == 0 ? count : 0;
+			return count;
+		}
+		if (count > length)
+		{
+			return 0;
 		}
 		return encoding.GetBytes(wide, wideLength, (byte*)text, length);
 	}

@@ -303,7 +303,7 @@ public unsafe class ModuleTests
 		Assert.Equal(0, *Module1.LogicErrorWhat(logic));
 		Module1.cax(&logic->message, Narrow("bad index"u8.ToArray()));
 		Module1.cax(&runtime->message, Narrow("no device"u8.ToArray()));
-		Assert.Equal("bad index"u8.ToArray(), Bytes(Module1.LogicErrorWhat(logic), 9));
+		Assert.Equal("bad index\0"u8.ToArray(), Bytes(Module1.LogicErrorWhat(logic), 10));
 		Assert.Equal("no device\0"u8.ToArray(), Bytes(Module1.RuntimeErrorWhat(runtime), 10));
 	}
 
