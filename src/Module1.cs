@@ -24,7 +24,7 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	internal static unsafe std._Container_base_aux* AssignContainerBase(std._Container_base_aux* c, std._Container_base_aux* m)
+	internal static unsafe std._Container_base_aux* AssignContainerBase(std._Container_base_aux* c, std._Container_base_aux* _Right)
 	{
 		return c;
 	}
@@ -38,27 +38,23 @@ internal partial class Module1
 	{
 		// Iterators belong to the same container when their first words, the owner pointers, are
 		// equal.
-		int num = ((*(int*)((void*)c) == *(int*)((void*)_Other)) ? 1 : 0);
-		return num != 0;
+		return *(int*)c == *(int*)_Other;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static unsafe bool HasContainer(std._Iterator_base_secure* c)
 	{
-		int num = ((*(int*)((void*)c) != 0) ? 1 : 0);
-		return num != 0;
+		return *(int*)c != 0;
 	}
 
 	internal static unsafe sbyte* LogicErrorWhat(std.logic_error* c)
 	{
-		sbyte* result = cbb((std.bw*)((void*)checked((nint)c + 12)));
-		return result;
+		return cbb((std.bw*)((nint)c + 12));
 	}
 
 	internal static unsafe sbyte* RuntimeErrorWhat(std.runtime_error* c)
 	{
-		sbyte* result = cbb((std.bw*)((void*)((nint)c + 12)));
-		return result;
+		return cbb((std.bw*)((nint)c + 12));
 	}
 
 	internal static void CheckComError(int hr)
@@ -1165,7 +1161,7 @@ internal partial class Module1
 
 	internal unsafe static void DestroyCm(std.cm* c)
 	{
-		axt(checked((std.dx*)c));
+		axt((std.dx*)c);
 	}
 
 	internal static double GetAMR(int deviceIndex)
@@ -1185,7 +1181,7 @@ internal partial class Module1
 
 	internal unsafe static void DestroyEm(std.em* c)
 	{
-		DestroyEo(checked((std.eo*)c));
+		DestroyEo((std.eo*)c);
 	}
 
 	internal unsafe static void DestroyEn(std.en* c)
@@ -1195,13 +1191,12 @@ internal partial class Module1
 
 	internal unsafe static void DestroyEo(std.eo* c)
 	{
-		ayc(checked((std.er*)c));
+		ayc((std.er*)c);
 	}
 
 	internal unsafe static sbyte* GetCString(std.ai* c)
 	{
-		sbyte* result = ayf((std.bq*)c);
-		return result;
+		return ayf((std.bq*)c);
 	}
 
 	internal static unsafe void DeallocateAuxCont(std.ew* c, std._Aux_cont* _Ptr, uint count)
@@ -1213,40 +1208,38 @@ internal partial class Module1
 	internal unsafe static bool IsEmptyDx(std.dx* c)
 	{
 		// Empty when the count stored at offset 28 is zero.
-		int num = ((*(int*)((nint)c + 28) == 0) ? 1 : 0);
-		return num != 0;
+		return *(int*)((nint)c + 28) == 0;
 	}
 
 	internal static unsafe void DeallocateValuePointers(std.ex* c, Json.Value** _Ptr, uint count)
 	{
-		delete(checked((void*)_Ptr));
+		delete(_Ptr);
 	}
 
 	internal static unsafe void DeallocateValueBlocks(std.fb* c, Json.Value*** _Ptr, uint count)
 	{
-		delete(checked((void*)_Ptr));
+		delete(_Ptr);
 	}
 
 	internal static unsafe void DestroyValueBlocks(std.fb* c, Json.Value*** _Ptr)
 	{
-		azc(checked((Json.Value***)_Ptr));
+		azc(_Ptr);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsEmptyDy(std.dy* c)
 	{
-		int num = ((*(int*)((nint)c + 28) == 0) ? 1 : 0);
-		return num != 0;
+		return *(int*)((nint)c + 28) == 0;
 	}
 
 	internal static unsafe void DeallocateErrorInfo(std.fc* c, Json.Reader.ErrorInfo* _Ptr, uint count)
 	{
-		delete(checked((void*)_Ptr));
+		delete(_Ptr);
 	}
 
 	internal static unsafe void DeallocateErrorInfoBlocks(std.fg* c, Json.Reader.ErrorInfo** _Ptr, uint count)
 	{
-		delete(checked((void*)_Ptr));
+		delete(_Ptr);
 	}
 
 	internal static unsafe void DestroyErrorInfoBlocks(std.fg* c, Json.Reader.ErrorInfo** _Ptr)
@@ -1257,7 +1250,6 @@ internal partial class Module1
 	internal static unsafe std.ai* AdvanceBy(std.ai* c, int _Off)
 	{
 		ayh((std.bq*)c, _Off);
-		std.ai* result = c;
-		return result;
+		return c;
 	}
 }
