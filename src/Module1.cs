@@ -203,24 +203,19 @@ internal partial class Module1
 
 	internal unsafe static uint ReleaseBstrData(_bstr_t.Data_t* c)
 	{
-		_bstr_t.Data_t* ptr;
-
-		uint num = (uint)InterlockedDecrement((int*)((nint)c + 8));
-		uint result;
+		uint count = (uint)InterlockedDecrement((int*)((nint)c + 8));
 		// The data is deleted only when the count reaches zero. Other holders keep it alive.
-		if (num == 0u)
+		if (count == 0u)
 		{
-			ptr = c;
-			void* deleted = ((ptr == null) ? ((void*)0) : DeleteBstrData(ptr, 1u));
+			DeleteBstrData(c, 1u);
 		}
-		result = num;
-		return result;
+		return count;
 	}
 
-	internal static unsafe void* DeleteBstrData(_bstr_t.Data_t* c, uint m)
+	internal static unsafe void* DeleteBstrData(_bstr_t.Data_t* c, uint flags)
 	{
 		DestroyBstrData(c);
-		if ((m & 1u) != 0u)
+		if ((flags & 1u) != 0u)
 		{
 			delete(c);
 		}
@@ -230,8 +225,7 @@ internal partial class Module1
 
 	internal static unsafe char** GetBstrDataWideString(_bstr_t.Data_t* c)
 	{
-		char** result = checked((char**)c);
-		return result;
+		return (char**)c;
 	}
 
 	internal static unsafe sbyte* GetBstrDataString(_bstr_t.Data_t* c)
@@ -281,7 +275,7 @@ internal partial class Module1
 		VariantInit((tagVARIANT*)c);
 		// The destination is initialised first so that VariantCopy sees an empty variant. A
 		// failing HRESULT is raised as an error.
-		CheckComError(VariantCopy((tagVARIANT*)c, checked((tagVARIANT*)varSrc)));
+		CheckComError(VariantCopy((tagVARIANT*)c, (tagVARIANT*)varSrc));
 		return c;
 	}
 
