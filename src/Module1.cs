@@ -364,31 +364,29 @@ internal partial class Module1
 		// Determinant of the 3x3 submatrix at rows r0..r2 and columns c0..c2 of a row-major 4x4
 		// float matrix, where element (r, c) is at byte offset (r*4 + c)*4. Products are formed in
 		// double and rounded to float once.
-		float result = (float)(*(float*)((nint)m + checked(unchecked((r0 * 4 + c0) * 4)))
-			* ((double)(*(float*)((nint)m + checked(unchecked((r1 * 4 + c1) * 4))))
-			* (double)(*(float*)((nint)m + checked(unchecked((r2 * 4 + c2) * 4))))
-			- (double)(*(float*)((nint)m + checked(unchecked((r2 * 4 + c1) * 4))))
-			* (double)(*(float*)((nint)m + checked(unchecked((r1 * 4 + c2) * 4)))))
-			- *(float*)((nint)m + checked(unchecked((r0 * 4 + c1) * 4)))
-			* ((double)(*(float*)((nint)m + checked(unchecked((r1 * 4 + c0) * 4))))
-			* (double)(*(float*)((nint)m + checked(unchecked((r2 * 4 + c2) * 4))))
-			- (double)(*(float*)((nint)m + checked(unchecked((r2 * 4 + c0) * 4))))
-			* (double)(*(float*)((nint)m + checked(unchecked((r1 * 4 + c2) * 4)))))
-			+ *(float*)((nint)m + checked(unchecked((r0 * 4 + c2) * 4)))
-			* ((double)(*(float*)((nint)m + checked(unchecked((r1 * 4 + c0) * 4))))
-			* (double)(*(float*)((nint)m + checked(unchecked((r2 * 4 + c1) * 4))))
-			- (double)(*(float*)((nint)m + checked(unchecked((r2 * 4 + c0) * 4))))
-			* (double)(*(float*)((nint)m + checked(unchecked((r1 * 4 + c1) * 4)))))
+		return (float)(*(float*)((nint)m + (r0 * 4 + c0) * 4)
+			* ((double)(*(float*)((nint)m + (r1 * 4 + c1) * 4))
+			* (double)(*(float*)((nint)m + (r2 * 4 + c2) * 4))
+			- (double)(*(float*)((nint)m + (r2 * 4 + c1) * 4))
+			* (double)(*(float*)((nint)m + (r1 * 4 + c2) * 4)))
+			- *(float*)((nint)m + (r0 * 4 + c1) * 4)
+			* ((double)(*(float*)((nint)m + (r1 * 4 + c0) * 4))
+			* (double)(*(float*)((nint)m + (r2 * 4 + c2) * 4))
+			- (double)(*(float*)((nint)m + (r2 * 4 + c0) * 4))
+			* (double)(*(float*)((nint)m + (r1 * 4 + c2) * 4)))
+			+ *(float*)((nint)m + (r0 * 4 + c2) * 4)
+			* ((double)(*(float*)((nint)m + (r1 * 4 + c0) * 4))
+			* (double)(*(float*)((nint)m + (r2 * 4 + c1) * 4))
+			- (double)(*(float*)((nint)m + (r2 * 4 + c0) * 4))
+			* (double)(*(float*)((nint)m + (r1 * 4 + c1) * 4)))
 			);
-		return result;
 	}
 
 	internal static unsafe float Det(float* m)
 	{
 		// Cofactor expansion along row 0 with alternating signs. A result of 0 means the matrix
 		// has no inverse.
-		float result = (float)(double)(checked((float)((double)(*m) * (double)Minor(m, 1, 2, 3, 1, 2, 3) - (double)(*(float*)((nint)m + 4)) * (double)Minor(m, 1, 2, 3, 0, 2, 3) + (double)(*(float*)((nint)m + 8)) * (double)Minor(m, 1, 2, 3, 0, 1, 3) - (double)(*(float*)((nint)m + 12)) * (double)Minor(m, 1, 2, 3, 0, 1, 2))));
-		return result;
+		return (float)((double)(*m) * (double)Minor(m, 1, 2, 3, 1, 2, 3) - (double)(*(float*)((nint)m + 4)) * (double)Minor(m, 1, 2, 3, 0, 2, 3) + (double)(*(float*)((nint)m + 8)) * (double)Minor(m, 1, 2, 3, 0, 1, 3) - (double)(*(float*)((nint)m + 12)) * (double)Minor(m, 1, 2, 3, 0, 1, 2));
 	}
 
 	internal static unsafe void Adjoint(float* m, float* adjOut)
