@@ -346,9 +346,8 @@ internal partial class Module1
 
 	internal unsafe static void Timer2AMRProc(HWND__* hWnd, uint uMsg, uint idEvent, uint dwTime)
 	{
-		bool num = 1 != 0;
 		// The rate is only recounted while bWait is true. Ticks that arrive otherwise are ignored.
-		if (bWait == num)
+		if (bWait)
 		{
 			Count890Rate();
 		}
@@ -542,12 +541,9 @@ internal partial class Module1
 				}
 			}
 
-			ushort num = unchecked(default(ushort));
-			ushort num2 = unchecked(default(ushort));
-			ushort num3 = unchecked(default(ushort));
-			ushort num4 = unchecked(default(ushort));
-			ushort num5 = unchecked(default(ushort));
-			ushort num6 = unchecked(default(ushort));
+			// Register 288 as read, and as written back; a Value other than 1 or 2 writes 0.
+			ushort current;
+			ushort updated = 0;
 			// In this family, Value 0 writes 52 to register 15361. Values 1 and 2 write 180 there
 			// and then choose 0 or 4 for register 15360.
 			if (nPid >= 2304 && nPid <= 2313 || nPid >= 2336 && nPid <= 2383 || nPid >= 2400 && nPid <= 2463 || nPid >= 2480 && nPid <= 2495)
@@ -573,46 +569,46 @@ internal partial class Module1
 				{
 					// Read-modify-write on register 288. Value 1 sets bit 0 and Value 2 clears it.
 					// The 0xFE mask also drops bits above 7, so 0x1F3 becomes 0xF2.
-					num6 = unchecked((ushort)ReadFrom88x(deviceIndex, 288u));
+					current = unchecked((ushort)ReadFrom88x(deviceIndex, 288u));
 					if (Value == 1)
 					{
-						num5 = unchecked((ushort)((uint)num6 | 1u));
+						updated = unchecked((ushort)(current | 1u));
 					}
 					if (Value == 2)
 					{
-						num5 = unchecked((ushort)((uint)num6 & 0xFEu));
+						updated = unchecked((ushort)(current & 0xFEu));
 					}
-					WriteTo88x(deviceIndex, 288u, num5);
+					WriteTo88x(deviceIndex, 288u, updated);
 				}
 				else
 				{
 					if (nPid >= 2176 && nPid <= 2191 || nPid >= 2320 && nPid <= 2335)
 					{
-						num4 = unchecked((ushort)ReadFrom88x(deviceIndex, 288u));
+						current = unchecked((ushort)ReadFrom88x(deviceIndex, 288u));
 						if (Value == 1)
 						{
-							num3 = unchecked((ushort)((uint)num4 | 1u));
+							updated = unchecked((ushort)(current | 1u));
 						}
 						if (Value == 2)
 						{
-							num3 = unchecked((ushort)((uint)num4 & 0xFEu));
+							updated = unchecked((ushort)(current & 0xFEu));
 						}
-						WriteTo88x(deviceIndex, 288u, num3);
+						WriteTo88x(deviceIndex, 288u, updated);
 					}
 					else
 					{
 						if (nPid >= 2496 && nPid <= 2511)
 						{
-							num2 = unchecked((ushort)ReadFrom88x(deviceIndex, 288u));
+							current = unchecked((ushort)ReadFrom88x(deviceIndex, 288u));
 							if (Value == 1)
 							{
-								num = unchecked((ushort)((uint)num2 | 1u));
+								updated = unchecked((ushort)(current | 1u));
 							}
 							if (Value == 2)
 							{
-								num = unchecked((ushort)((uint)num2 & 0xFEu));
+								updated = unchecked((ushort)(current & 0xFEu));
 							}
-							WriteTo88x(deviceIndex, 288u, num);
+							WriteTo88x(deviceIndex, 288u, updated);
 						}
 						else
 						{
