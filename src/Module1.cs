@@ -410,31 +410,30 @@ internal partial class Module1
 
 	internal static unsafe char* chr2wch(sbyte* buffer)
 	{
-		uint num = strlen(buffer);
+		uint length = strlen(buffer);
 		checked
 		{
-			uint wideLength = (uint)MultiByteToWideChar(0u, 0u, buffer, (int)num, null, 0);
-			// Room for num characters plus two terminators. For example, num = 5 allocates 7 * 2 =
+			uint wideLength = (uint)MultiByteToWideChar(0u, 0u, buffer, (int)length, null, 0);
+			// Room for length characters plus two terminators. For example, length 5 allocates 7 * 2 =
 			// 14 bytes. If doubling would overflow, the size saturates to 0xFFFFFFFF instead of
 			// wrapping to a small buffer.
-			uint num2 = num + 2;
-			uint num3;
-			if (num2 <= 2147483647)
+			uint count = length + 2;
+			uint size;
+			if (count <= int.MaxValue)
 			{
-				num3 = num2 * 2;
+				size = count * 2;
 			}
 			else
 			{
-				num3 = 0xFFFFFFFFu;
+				size = uint.MaxValue;
 			}
-			char* ptr = (char*)cbu(num3);
+			char* ptr = (char*)cbu(size);
 			// Both terminators follow the converted characters, which a multi-byte code page makes
-			// fewer than num.
+			// fewer than length.
 			ptr[wideLength] = '\0';
 			ptr[wideLength + 1] = '\0';
-			MultiByteToWideChar(0u, 0u, buffer, (int)num, ptr, (int)num);
-			char* result = ptr;
-			return result;
+			MultiByteToWideChar(0u, 0u, buffer, (int)length, ptr, (int)length);
+			return ptr;
 		}
 	}
 
@@ -1047,9 +1046,9 @@ internal partial class Module1
 		// Passing -1 as the length makes the first call count the terminator too, so the second
 		// call converts into an exactly sized buffer. The temporary buffer is freed after it is
 		// copied into szDst.
-		uint cchWideChar = (uint)WideCharToMultiByte(1u, 0u, wchar, -1, null, 0, UIntPtr.Zero, null);
-		sbyte* sz = (sbyte*)cbu(cchWideChar);
-		WideCharToMultiByte(1u, 0u, wchar, -1, sz, (int)cchWideChar, UIntPtr.Zero, null);
+		uint byteCount = (uint)WideCharToMultiByte(1u, 0u, wchar, -1, null, 0, UIntPtr.Zero, null);
+		sbyte* sz = (sbyte*)cbu(byteCount);
+		WideCharToMultiByte(1u, 0u, wchar, -1, sz, (int)byteCount, UIntPtr.Zero, null);
 		cax(szDst, sz);
 		cbx(sz);
 	}
