@@ -90,7 +90,7 @@ internal partial class Module1
 		// The product is formed in 64 bits so overflow can be detected. 65536 * 65536 = 2^32
 		// exceeds the limit and returns -1 without writing.
 		ulong num = (ulong)uMultiplicand * (ulong)uMultiplier;
-		if (num <= 4294967295)
+		if (num <= uint.MaxValue)
 		{
 			*puResult = (uint)num;
 			result = 0;
@@ -439,17 +439,17 @@ internal partial class Module1
 
 	internal static int isAF3xxxSeries(int nPid)
 	{
-		return (checked(nPid >= 2512 && nPid <= 2527)) ? 1 : 0;
+		return (nPid >= 2512 && nPid <= 2527) ? 1 : 0;
 	}
 
 	internal static int isAM73xxxSeries(int nPid)
 	{
-		return (checked(nPid >= 2480 && nPid <= 2495)) ? 1 : 0;
+		return (nPid >= 2480 && nPid <= 2495) ? 1 : 0;
 	}
 
 	internal static int isAM3xxxR4Series(int nPid)
 	{
-		return (checked(nPid >= 2464 && nPid <= 2479)) ? 1 : 0;
+		return (nPid >= 2464 && nPid <= 2479) ? 1 : 0;
 	}
 
 	/// <summary>
@@ -481,7 +481,7 @@ internal partial class Module1
 
 	internal static int isAM3xxxR4_3Series(int nPid)
 	{
-		return (checked(nPid == 2478)) ? 1 : 0;
+		return (nPid == 2478) ? 1 : 0;
 	}
 
 	/// <summary>
@@ -505,7 +505,7 @@ internal partial class Module1
 	{
 		// Two ranges, 2160..2207 and 2320..2335. The _2 and _3 lists below never share an ID, and
 		// some IDs in these ranges are in neither list.
-		return ((!(checked(nPid >= 2160 && nPid <= 2207)) && !(nPid >= 2320 && nPid <= 2335)) ? 0 : 1);
+		return (nPid >= 2160 && nPid <= 2207 || nPid >= 2320 && nPid <= 2335) ? 1 : 0;
 	}
 
 	internal static int isAF4xxxSeries(int nPid)
@@ -513,13 +513,13 @@ internal partial class Module1
 		// Reads PIC register 128 into ul80 before the range test, so callers that read ul80
 		// afterwards get the flags of device nTmpIdx.
 		ul80 = ReadFromPIC(nTmpIdx, 128u);
-		return (checked(nPid >= 2496 && nPid <= 2511)) ? 1 : 0;
+		return (nPid >= 2496 && nPid <= 2511) ? 1 : 0;
 	}
 
 	internal static int isAM4xx7Series(int nPid)
 	{
 		ul80 = ReadFromPIC(nTmpIdx, 128u);
-		return (checked(nPid >= 2528 && nPid <= 2543)) ? 1 : 0;
+		return (nPid >= 2528 && nPid <= 2543) ? 1 : 0;
 	}
 
 	internal static void SetFlicker(int deviceIndex, int Value)
@@ -723,7 +723,7 @@ internal partial class Module1
 
 	internal static int isAM7xxxR4Series(int nPid)
 	{
-		return ((!(checked(nPid >= 2336 && nPid <= 2351))) ? 0 : 1);
+		return (nPid >= 2336 && nPid <= 2351) ? 1 : 0;
 	}
 
 	internal static int isAM7xxxR4_2Series(int nPid)
@@ -744,7 +744,7 @@ internal partial class Module1
 	internal static int AM7x15_AXI_Series(int nPid)
 	{
 		// 2424 is also listed in isAM7xxx_3Series.
-		return (checked(nPid == 2424)) ? 1 : 0;
+		return (nPid == 2424) ? 1 : 0;
 	}
 
 	internal static int isAM7xxxR4_3Series(int nPid)
@@ -763,18 +763,18 @@ internal partial class Module1
 
 	internal static int isAM7xxxSeries(int nPid)
 	{
-		return ((!(checked(nPid >= 2400 && nPid <= 2463))) ? 0 : 1);
+		return (nPid >= 2400 && nPid <= 2463) ? 1 : 0;
 	}
 
 	internal static int isEdof40(int nPid)
 	{
 		// The 2320..2335 range overlaps the second AM4xxx range.
-		return ((!(checked(nPid >= 2320 && nPid <= 2335)) && !(nPid >= 2432 && nPid <= 2447)) ? 0 : 1);
+		return (nPid >= 2320 && nPid <= 2335 || nPid >= 2432 && nPid <= 2447) ? 1 : 0;
 	}
 
 	internal static int isEdof50(int nPid)
 	{
-		return ((!(checked(nPid >= 2448 && nPid <= 2463)) && !(nPid >= 2480 && nPid <= 2495) && !(nPid >= 2496 && nPid <= 2511) && !(nPid >= 2528 && nPid <= 2543)) ? 0 : 1);
+		return (nPid >= 2448 && nPid <= 2463 || nPid >= 2480 && nPid <= 2495 || nPid >= 2496 && nPid <= 2511 || nPid >= 2528 && nPid <= 2543) ? 1 : 0;
 	}
 
 	internal static int isAM7xxx_2Series(int nPid)
@@ -950,7 +950,7 @@ internal partial class Module1
 		ul80 = ReadFromPIC(nTmpIdx, 128u);
 		ul84 = ReadFromPIC(nTmpIdx, 132u);
 		// Only product 2516 qualifies, and only when its bits 1..2 read 01.
-		return ((!(nPid == 2516 && (ul80 & 6u) == 2)) ? 0 : 1);
+		return (nPid == 2516 && (ul80 & 6u) == 2) ? 1 : 0;
 	}
 
 	internal static int isAM3xxx_FLC_Series(int nPid)
@@ -972,7 +972,7 @@ internal partial class Module1
 
 	internal static int isAm4xx7Series(int nPid)
 	{
-		return (checked(nPid >= 2528 && nPid <= 2543)) ? 1 : 0;
+		return (nPid >= 2528 && nPid <= 2543) ? 1 : 0;
 	}
 
 	internal static int isAm4xx7_2Series(int nPid)
